@@ -12,7 +12,6 @@ using Microsoft.TeamFoundation.Build.Client;
 
 using System.Windows.Forms;
 using System.Reflection;
-using Microsoft.VisualStudio.TeamFoundation.Client;
 using Microsoft.TeamFoundation.Common;
 using System.Runtime.InteropServices;
 
@@ -60,6 +59,31 @@ namespace Syrolia.TeamFoundation.Addins
                     if (bar.Controls[i].Caption.Equals(strCommandText))
                          return true;
                return false;
+          }
+
+          /// <summary>
+          /// Finds the command by its full name or adds it, then puts its control on the named
+          /// command bar at the given position unless the bar already holds a control with that
+          /// caption.
+          /// </summary>
+          private void AddCommand(string strBarName, string strShortCommandName, string strCommandText, string strCommandTooltip, int iPosition)
+          {
+               Commands2 commands = (Commands2)_applicationObject.Commands;
+               string strFullCommandName = GetFullCommandName(strShortCommandName);
+               Command command;
+               if (CommandExists(commands, strFullCommandName))
+                    command = commands.Item(strFullCommandName, 0);
+               else
+               {
+                    object[] contextGUIDS = new object[] { };
+                    command = commands.AddNamedCommand2(_addInInstance, strShortCommandName, strCommandText, strCommandTooltip, true, 59, ref contextGUIDS,
+                         (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled,
+                         (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+               }
+
+               CommandBar bar = ((CommandBars)_applicationObject.CommandBars)[strBarName];
+               if (!ControlExists(bar, strCommandText))
+                    command.AddControl(bar, iPosition);
           }
 
           /// <summary>Implements the constructor for the Add-in object. Place your initialization code within this method.</summary>
