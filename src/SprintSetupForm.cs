@@ -133,7 +133,7 @@ namespace Syrolia.TeamFoundation.Addins
                 this.cmbBoxTargetProject.DisplayMember = "Name";
 
                 // Give any default selection...
-                this.cmbBoxTargetProject.SelectedItem = this.sourceTeamProject.Name;
+                this.cmbBoxTargetProject.SelectedItem = this.sourceTeamProject;
             }
             finally
             {
