@@ -201,7 +201,8 @@ namespace Syrolia.TeamFoundation.Addins
                             queuedBuild.Build.Stop();
                         anyBuildCancelled = true;
                     }
-                    break;
+                    if (anyBuildCancelled)
+                        break;
                 }
             }
         }
