@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using EnvDTE;
 using Extensibility;
@@ -52,10 +53,14 @@ namespace VisualStudio
 
             extensibility.OnBeginShutdown(ref custom);
             extensibility.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-            // Dialogs the add-in left undisposed are finalized now, while the display is still open.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
+            // Ends at once: Mono would finalize the dialogs the add-in left undisposed after their
+            // fonts at exit, and fail.
+            Console.Out.Flush();
+            _exit(0);
             return 0;
         }
+
+        [DllImport("libc")]
+        static extern void _exit(int status);
     }
 }
