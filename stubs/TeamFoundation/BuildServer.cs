@@ -220,8 +220,8 @@ namespace Microsoft.TeamFoundation.Build.Client
             DefaultBuildAgent = root.Elements("agent").Where(a => BuildStore.Is(a, "project", teamProject) && BuildStore.Is(a, "name", (string)e.Attribute("agent"))).Select(a => new BuildAgent(a)).FirstOrDefault();
             foreach (XElement s in e.Elements("schedule"))
                 Schedules.Add(new Schedule { DaysToBuild = BuildStore.Parse<ScheduleDays>(s, "days"), StartTime = (int)s.Attribute("startTime") });
-            foreach (XElement r in e.Elements("retention"))
-                RetentionPolicies.Add(BuildStore.Parse<BuildStatus>(r, "status"), new RetentionPolicy { BuildStatus = BuildStore.Parse<BuildStatus>(r, "status"), NumberToKeep = (int)r.Attribute("keep") });
+            foreach (RetentionPolicy policy in e.Elements("retention").Select(r => new RetentionPolicy { BuildStatus = BuildStore.Parse<BuildStatus>(r, "status"), NumberToKeep = (int)r.Attribute("keep") }))
+                RetentionPolicies.Add(policy.BuildStatus, policy);
             foreach (XElement m in e.Elements("mapping"))
                 Workspace.AddMapping((string)m.Attribute("server"), (string)m.Attribute("local"), BuildStore.Parse<WorkspaceMappingType>(m, "type"), BuildStore.Parse<WorkspaceMappingDepth>(m, "depth"));
         }
