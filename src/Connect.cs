@@ -151,6 +151,7 @@ namespace Syrolia.TeamFoundation.Addins
 
               var teamExplorer = (Microsoft.TeamFoundation.Common.IVsTeamExplorer)
                   Marshal.GetObjectForIUnknown(ptrTeamExplorer);
+              Marshal.Release(ptrTeamExplorer);
 
               // With no hierarchy loaded there is no server node to read, so the command is
               // treated as unavailable rather than as an error.
@@ -180,6 +181,8 @@ namespace Syrolia.TeamFoundation.Addins
               IntPtr ptrSelectionContainer;
               hr = teamExplorer.TeamExplorerWindow.GetCurrentSelection(
                   out ptrSelectionContainer, out itemid, out selectionService);
+              if (ptrSelectionContainer != IntPtr.Zero)
+                  Marshal.Release(ptrSelectionContainer);
               if (hr != 0)
                   return false;
 
