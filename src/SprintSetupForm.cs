@@ -109,8 +109,9 @@ namespace Syrolia.TeamFoundation.Addins
                 // Bind the data source...
                 this.cmbBoxBuildAgents.DataSource = buildAgentsDisplayNameList;
 
-                // Select the default agent by default...
+                // Select the default agent by default, and forget any agent picked before...
                 this.cmbBoxBuildAgents.SelectedItem = defaultBuildAgentDisplayName;
+                this.defaultBuildAgent = null;
             }
             finally
             {

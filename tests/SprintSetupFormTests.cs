@@ -61,6 +61,26 @@ namespace Syrolia.TeamFoundation.Addins.Tests
         }
 
         [Fact]
+        public void ChangingTheTargetProjectResetsTheAgentToDefault()
+        {
+            string data = User.NewServer();
+            User.Run("NewSprintSetup", "$/Proj/Main/S4", form =>
+            {
+                ComboBox projects = User.Find<ComboBox>(form, "cmbBoxTargetProject");
+                User.Find<ComboBox>(form, "cmbBoxBuildAgents").SelectedItem = "Agent1";
+                projects.SelectedIndex = 1 - projects.SelectedIndex;
+                projects.SelectedIndex = 1 - projects.SelectedIndex;
+                TreeView tree = User.Find<TreeView>(form, "trViewSCExplorer");
+                tree.Nodes[0].Expand();
+                tree.SelectedNode = Child(tree.Nodes[0], "Main");
+                User.Find<TextBox>(form, "txtSprintName").Text = "S5";
+                User.Find<Button>(form, "btnCreateSprint").PerformClick();
+            });
+
+            Assert.Equal(new[] { "Agent2", "Agent2" }, User.Builds(data).Elements("definition").Where(d => d.Attribute("name").Value.StartsWith("Main.S5.")).Select(d => d.Attribute("agent").Value));
+        }
+
+        [Fact]
         public void DialogShowsTheSourceProjectAndLazyTreeAndChecksTheInput()
         {
             User.NewServer();
