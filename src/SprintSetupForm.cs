@@ -590,22 +590,27 @@ namespace Syrolia.TeamFoundation.Addins
         /// <summary>
         /// The team project is mapped first, so the new branch's build files can be fetched and
         /// checked in. A mapping created here is removed afterwards, together with its local
-        /// folder.
+        /// folder, also when a step fails.
         /// </summary>
         private bool BranchSourceCode(string targetNodePath)
         {
             bool teamProjectIsMapped = EnsureTeamProjectIsMapped(this.SourceControlExplorer.Workspace, targetNodePath, this.targetTeamProject.ServerItem);
             
-            #region Branch the code...
-            // Branches the source as of the current local time.
-            DateVersionSpec dateVersionSpec = new DateVersionSpec(DateTime.Now);
-            vcs.CreateBranch(this.SourceServerPath, targetNodePath, dateVersionSpec);
-            #endregion
+            try
+            {
+                #region Branch the code...
+                // Branches the source as of the current local time.
+                DateVersionSpec dateVersionSpec = new DateVersionSpec(DateTime.Now);
+                vcs.CreateBranch(this.SourceServerPath, targetNodePath, dateVersionSpec);
+                #endregion
 
-            MakeSprintSpecificChanges(targetNodePath);
-
-            if (!teamProjectIsMapped)
-                DeleteTemporaryWorkspace(this.SourceControlExplorer.Workspace, this.targetTeamProject.ServerItem);
+                MakeSprintSpecificChanges(targetNodePath);
+            }
+            finally
+            {
+                if (!teamProjectIsMapped)
+                    DeleteTemporaryWorkspace(this.SourceControlExplorer.Workspace, this.targetTeamProject.ServerItem);
+            }
 
             return true;
         }

@@ -81,6 +81,23 @@ namespace Syrolia.TeamFoundation.Addins.Tests
         }
 
         [Fact]
+        public void AFailedBranchStillRemovesTheTemporaryMapping()
+        {
+            string data = User.NewServer();
+            User user = User.Run("NewSprintSetup", "$/360/Main", form =>
+            {
+                TreeView tree = User.Find<TreeView>(form, "trViewSCExplorer");
+                tree.SelectedNode = tree.Nodes[0];
+                User.Find<TextBox>(form, "txtSprintName").Text = "S1";
+                User.Find<Button>(form, "btnCreateSprint").PerformClick();
+            });
+
+            Assert.StartsWith("Expcetion occurred", Assert.Single(user.Messages));
+            Assert.True(File.Exists(Path.Combine(data, "vc/360/S1/ReadMe.txt")));
+            Assert.False(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Project_360")));
+        }
+
+        [Fact]
         public void DialogShowsTheSourceProjectAndLazyTreeAndChecksTheInput()
         {
             User.NewServer();
