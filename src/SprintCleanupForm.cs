@@ -68,11 +68,17 @@ namespace Syrolia.TeamFoundation.Addins
             if(chkCode.Checked)
             {
                 bool isAdditionalWorkspaceRequired = SprintSetupForm.EnsureTeamProjectIsMapped(SourceControlExplorer.Workspace, SourceServerPath, teamProject.ServerItem);
-                DeleteCode();
-                // The temporary workspace mapping is removed only when EnsureTeamProjectIsMapped
-                // returned false.
-                if(!isAdditionalWorkspaceRequired)
-                    SprintSetupForm.DeleteTemporaryWorkspace(SourceControlExplorer.Workspace, teamProject.ServerItem);
+                try
+                {
+                    DeleteCode();
+                }
+                finally
+                {
+                    // The temporary workspace mapping is removed only when EnsureTeamProjectIsMapped
+                    // returned false, also when the deletion fails.
+                    if(!isAdditionalWorkspaceRequired)
+                        SprintSetupForm.DeleteTemporaryWorkspace(SourceControlExplorer.Workspace, teamProject.ServerItem);
+                }
             }
             
             // The cleanup build is queued only when definitions were deleted, even if only code
