@@ -135,8 +135,7 @@ namespace Syrolia.TeamFoundation.Addins
               // Team Explorer service be requested by its interface GUID.
               var serviceProvider = (Microsoft.VisualStudio.OLE.Interop.IServiceProvider)_applicationObject;
 
-              Guid guidTeamExplorer
-             = new Guid(typeof(IVsTeamExplorer).GUID.ToString());
+              Guid guidTeamExplorer = typeof(IVsTeamExplorer).GUID;
               IntPtr ptrTeamExplorer;
               int hr = serviceProvider.QueryService(
                   ref guidTeamExplorer,
