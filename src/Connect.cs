@@ -144,7 +144,7 @@ namespace Syrolia.TeamFoundation.Addins
 
               // A non-zero HRESULT means the service was not obtained, and ptrTeamExplorer cannot
               // be used in that case.
-              if (hr != 0)
+              if (hr != VSConstants.S_OK)
                   throw new ApplicationException
                       ("Failed to get Team Explorer service");
 
@@ -163,7 +163,7 @@ namespace Syrolia.TeamFoundation.Addins
                   (uint)VSConstants.VSITEMID.Root,
                   (int)__VSHPROPID.VSHPROPID_Name,
                   out result);
-              if (hr != 0)
+              if (hr != VSConstants.S_OK)
                   throw new ApplicationException
                       ("Failed to get TFS server node name");
               // The name of the root node of the Team Explorer tree is taken as the server name.
@@ -182,7 +182,7 @@ namespace Syrolia.TeamFoundation.Addins
                   out ptrSelectionContainer, out itemid, out selectionService);
               if (ptrSelectionContainer != IntPtr.Zero)
                   Marshal.Release(ptrSelectionContainer);
-              if (hr != 0)
+              if (hr != VSConstants.S_OK)
                   return false;
 
               // check we have the data we expected
