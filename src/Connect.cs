@@ -218,12 +218,10 @@ namespace Syrolia.TeamFoundation.Addins
                   }
                   else if (commandName.Equals(GetFullCommandName(structNewSprintSetup.strShortCommandName)))
                   {
-                      status = vsCommandStatus.vsCommandStatusSupported;
                       status = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
                   }
                   else if (commandName.Equals(GetFullCommandName(structSprintCleanup.strShortCommandName)))
                   {
-                      status = vsCommandStatus.vsCommandStatusSupported;
                       status = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
                   }
               }
