@@ -351,12 +351,12 @@ namespace Syrolia.TeamFoundation.Addins
 
         private static bool IsBuildTargetsDefinition(IBuildDefinition buildDefinition)
         {
-            return (buildDefinition.Name.Contains("." + "BuildTargets."));
+            return (buildDefinition.Name.Contains(".BuildTargets."));
         }
 
         private static bool IsBuildTasksDefinition(IBuildDefinition buildDefinition)
         {
-            return (buildDefinition.Name.Contains("." + "BuildTasks."));
+            return (buildDefinition.Name.Contains(".BuildTasks."));
         }
 
         /// <summary>
