@@ -468,9 +468,8 @@ namespace Syrolia.TeamFoundation.Addins
             // Every BuildStatus value is probed so that only the policies present on the existing
             // definition are copied. The clone's policies are cleared first so that no default
             // entries collide on Add.
-            foreach (String value in Enum.GetNames(typeof(BuildStatus)))
+            foreach (BuildStatus buildStatus in Enum.GetValues(typeof(BuildStatus)))
             {
-                BuildStatus buildStatus = (BuildStatus)Enum.Parse(typeof(BuildStatus), value); ;
                 if (buildDefnExisting.RetentionPolicies.ContainsKey(buildStatus))
                 {
                     IRetentionPolicy retentionPolicyExisting;
