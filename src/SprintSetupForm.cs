@@ -509,7 +509,7 @@ namespace Syrolia.TeamFoundation.Addins
         /// "C:\b\Proj\Main\S4\x" becomes "$(SourceDir)\Main\S4\x", and then the source branch part
         /// is replaced by the target branch part.
         /// </summary>
-        private void DuplicateWorkspaceTemplate(IBuildDefinition buildDefinition, IBuildDefinition buildDefintion, string targetNodePath)
+        private void DuplicateWorkspaceTemplate(IBuildDefinition buildDefinition, IBuildDefinition buildDefnClone, string targetNodePath)
         {
             foreach (IWorkspaceMapping workspaceMapping in buildDefinition.Workspace.Mappings)
             {
@@ -546,11 +546,11 @@ namespace Syrolia.TeamFoundation.Addins
                         localItem = wrkspaceLocalItem.Replace(sourceBranchPathWithSourceDirMacroKeyWord, targetBranchPathWithSourceTeamProjectName);
                     }
 
-                    buildDefintion.Workspace.AddMapping(serverItem, localItem, workspaceMapping.MappingType, workspaceMapping.Depth);
+                    buildDefnClone.Workspace.AddMapping(serverItem, localItem, workspaceMapping.MappingType, workspaceMapping.Depth);
                 }
                 else
                 {
-                    buildDefintion.Workspace.AddMapping(workspaceMapping.ServerItem, workspaceMapping.LocalItem, workspaceMapping.MappingType, workspaceMapping.Depth);
+                    buildDefnClone.Workspace.AddMapping(workspaceMapping.ServerItem, workspaceMapping.LocalItem, workspaceMapping.MappingType, workspaceMapping.Depth);
                 }
             }
         }
