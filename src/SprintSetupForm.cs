@@ -541,9 +541,9 @@ namespace Syrolia.TeamFoundation.Addins
 
                         // Here only the team project item is swapped for the macro, and the
                         // slashes stay as '/'.
-                        string targetBranchPathWithSourceTeamProjectName = targetNodePath.Replace(this.targetTeamProject.ServerItem, @"$(SourceDir)");
+                        string targetBranchPathWithSourceDirMacroKeyWord = targetNodePath.Replace(this.targetTeamProject.ServerItem, @"$(SourceDir)");
 
-                        localItem = wrkspaceLocalItem.Replace(sourceBranchPathWithSourceDirMacroKeyWord, targetBranchPathWithSourceTeamProjectName);
+                        localItem = wrkspaceLocalItem.Replace(sourceBranchPathWithSourceDirMacroKeyWord, targetBranchPathWithSourceDirMacroKeyWord);
                     }
 
                     buildDefnClone.Workspace.AddMapping(serverItem, localItem, workspaceMapping.MappingType, workspaceMapping.Depth);
