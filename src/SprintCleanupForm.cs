@@ -67,7 +67,7 @@ namespace Syrolia.TeamFoundation.Addins
             
             if(chkCode.Checked)
             {
-                bool isAdditionalWorkspaceRequired = SprintSetupForm.EnsureTeamProjectIsMapped(SourceControlExplorer.Workspace, SourceServerPath, teamProject.ServerItem);
+                bool teamProjectIsMapped = SprintSetupForm.EnsureTeamProjectIsMapped(SourceControlExplorer.Workspace, SourceServerPath, teamProject.ServerItem);
                 try
                 {
                     DeleteCode();
@@ -76,7 +76,7 @@ namespace Syrolia.TeamFoundation.Addins
                 {
                     // The temporary workspace mapping is removed only when EnsureTeamProjectIsMapped
                     // returned false, also when the deletion fails.
-                    if(!isAdditionalWorkspaceRequired)
+                    if(!teamProjectIsMapped)
                         SprintSetupForm.DeleteTemporaryWorkspace(SourceControlExplorer.Workspace, teamProject.ServerItem);
                 }
             }
